@@ -17,17 +17,22 @@ public class SystemTestTests
     private static readonly StubWebServer Server = new StubWebServer(Folder, Port);
     private static readonly string Root = "http://127.0.0.1:" + Port + "/";
 
-    public SystemTestTests()
+    static SystemTestTests()
     {
-        foreach (string Host in Directory.GetDirectories(Folder))
-            Directory.Delete(Host, true);
         WebRequest.DefaultWebProxy = new WebProxy(Root);
-        SystemTestHelper.LACServerIP = Root + "4DSOAP/";
+        // The test host's own configuration file is the one that ConfigurationManager reads.
         Configuration Config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
         Config.AppSettings.Settings.Remove("PtsAddress");
         Config.AppSettings.Settings.Add("PtsAddress", Root + "pts.xml");
         Config.Save();
         ConfigurationManager.RefreshSection("appSettings");
+    }
+
+    public SystemTestTests()
+    {
+        foreach (string Host in Directory.GetDirectories(Folder))
+            Directory.Delete(Host, true);
+        SystemTestHelper.LACServerIP = Root + "4DSOAP/";
     }
 
     private static int FreePort()
