@@ -43,7 +43,7 @@ public sealed class StubWebServer : IDisposable
         }
         else
         {
-            Context.Response.StatusCode = 404;
+            Context.Response.StatusCode = (int)HttpStatusCode.NotFound;
         }
         Console.WriteLine(Url + " " + Context.Response.StatusCode);
         Context.Response.Close();
